@@ -64,6 +64,7 @@ namespace BribeMex.Dados
                     connection = new Oracle();
                     break;
             }
+            connection.DbConnection(connectionString);
         }
 
         #region METODOS.
@@ -109,7 +110,7 @@ namespace BribeMex.Dados
         /// <returns>INTEIRO COM O RESULTADO DA TRANSAÇÃO</returns>
         public object Execute(string query)
         {
-            return connection.Execute(query);
+            return connection.ExecuteNonQuery(query);
         }
 
         /// <summary>
