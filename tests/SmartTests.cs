@@ -1,4 +1,5 @@
 using System.Data;
+using System.Data.SqlClient;
 using BribeMex.Dados;
 using BribeMex.Models;
 using Xunit;
@@ -36,6 +37,15 @@ public class SmartTests
         Assert.Equal("ana", reader.GetString(1));
         smart.Disconnect();
         Assert.True(reader.IsClosed);
+    }
+
+    [Fact]
+    public void Dbms_Msql_ConectaPeloSqlServer()
+    {
+        // nenhum SQL Server na porta 1: só importa qual provedor dá o erro
+        var smart = new Smart("127.0.0.1,1;Connect Timeout=1", "qrcode", "qrcode", "qrcode", "MSQL", "");
+
+        Assert.Throws<SqlException>(() => smart.getDataSet("select 1"));
     }
 
     [Fact]

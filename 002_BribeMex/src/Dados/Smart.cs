@@ -55,6 +55,7 @@ namespace BribeMex.Dados
                     connectionString = new OdbcConnectionString();
                     connection = new Odbc();
                     break;
+                case "MSQ":
                 case "MSS":
                     connectionString = new MsSqlConnectionString();
                     connection = new MsSql();

@@ -25,6 +25,10 @@ namespace API.Laudo.Assinado.QRCode.Controllers
             try
             {
                 var file = _downloadService.ExecuteGetFile(chave);
+                if (file.doc == null)
+                {
+                    return NotFound();
+                }
                 var arquivo = _utilService.saveBase64ToFile(file);
                 return PhysicalFile(arquivo, "application/octet-stream", file.nome + "." + file.extensao);
             }

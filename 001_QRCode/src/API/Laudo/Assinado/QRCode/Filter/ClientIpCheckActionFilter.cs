@@ -40,10 +40,11 @@ namespace API.Laudo.Assinado.QRCode.Filter
 
             {
                 var remoteIp = context.HttpContext.Connection.RemoteIpAddress;
-                if (context.HttpContext.Request.Headers.ContainsKey("X-Forwarded-For"))
+                // Só um proxy local informa o IP do cliente: o último da lista, o que o proxy acrescentou
+                if (context.HttpContext.Request.Headers.ContainsKey("X-Forwarded-For") && IPAddress.IsLoopback(remoteIp))
                 {
-                    remoteIp = IPAddress.Parse(context.HttpContext.Request.Headers["X-Forwarded-For"]);
-                    referrer = context.HttpContext.Request.Headers["Referer"];
+                    remoteIp = IPAddress.Parse(context.HttpContext.Request.Headers["X-Forwarded-For"].ToString().Split(',').Last().Trim());
+                    referrer = context.HttpContext.Request.Headers["Referer"].ToString();
                     utilService.LogArquivo(habLog, "", "", "referer: " + referrer.ToString());
                 }
                 
@@ -72,6 +73,7 @@ namespace API.Laudo.Assinado.QRCode.Filter
                 {
                     if (!_IpAddressList.FirstOrDefault().Equals("*"))
                     {
+                        isNotAllowed = true;
                         if (remoteIp.IsIPv4MappedToIPv6)
                         {
                             remoteIp = remoteIp.MapToIPv4();

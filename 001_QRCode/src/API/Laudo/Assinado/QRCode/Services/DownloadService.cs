@@ -56,10 +56,10 @@ namespace API.Laudo.Assinado.QRCode.Services
                 return this.getFileCax(cdg_serie, cdg_numero, cdg_cax_id.ToString());
             }
                    
-            fileDto.doc = fileDto.doc.ToString().Replace("-----BEGIN PKCS7-----", "");
-            fileDto.doc = fileDto.doc.ToString().Replace("-----END PKCS7-----", "");
-            fileDto.doc = fileDto.doc.ToString().TrimStart(); 
-            fileDto.doc = fileDto.doc.ToString().TrimEnd();
+            fileDto.doc = fileDto.doc?.ToString().Replace("-----BEGIN PKCS7-----", "");
+            fileDto.doc = fileDto.doc?.ToString().Replace("-----END PKCS7-----", "");
+            fileDto.doc = fileDto.doc?.ToString().TrimStart(); 
+            fileDto.doc = fileDto.doc?.ToString().TrimEnd();
             return fileDto;
         }
 
@@ -81,10 +81,10 @@ namespace API.Laudo.Assinado.QRCode.Services
                     fileDto.nome = DateTime.Now.ToFileTime().ToString();
                     fileDto.extensao = dataSet.Tables[0].Rows[0]["cdg_formato"].ToString();
                 }
-                fileDto.doc = fileDto.doc.ToString().Replace("-----BEGIN PKCS7-----", "");
-                fileDto.doc = fileDto.doc.ToString().Replace("-----END PKCS7-----", "");
-                fileDto.doc = fileDto.doc.ToString().TrimStart();
-                fileDto.doc = fileDto.doc.ToString().TrimEnd();
+                fileDto.doc = fileDto.doc?.ToString().Replace("-----BEGIN PKCS7-----", "");
+                fileDto.doc = fileDto.doc?.ToString().Replace("-----END PKCS7-----", "");
+                fileDto.doc = fileDto.doc?.ToString().TrimStart();
+                fileDto.doc = fileDto.doc?.ToString().TrimEnd();
             }
 
             return fileDto;

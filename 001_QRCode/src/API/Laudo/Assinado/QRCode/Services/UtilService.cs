@@ -131,10 +131,10 @@ namespace API.Laudo.Assinado.QRCode.Services
 
             LogArquivo("", "split");
 
-            foreach (var dominio in permitidos.Split(";"))
+            foreach (var dominio in permitidos.Split(";", StringSplitOptions.RemoveEmptyEntries))
             {
                 LogArquivo("", dominio);
-                if (hostRequest.Contains(dominio))
+                if (hostRequest.Equals(dominio) || hostRequest.EndsWith("." + dominio))
                 {
                     LogArquivo("", "validoupermitido");
                     return true;
@@ -348,6 +348,11 @@ namespace API.Laudo.Assinado.QRCode.Services
             if (string.IsNullOrEmpty(secretCode))
             {
                 return  -1;
+            }
+
+            if (value.Length == 0)
+            {
+                return -2;
             }
 
             var arrHash =  value.Split(".");
