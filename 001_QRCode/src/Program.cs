@@ -28,7 +28,7 @@ class Program
         });
 
         ConfigurationManager configuration = builder.Configuration;
-        string cor = configuration.GetSection("DominiosPermitidos").Value;
+        string dominiosPermitidos = configuration.GetSection("DominiosPermitidos").Value;
         string validarUrl = configuration.GetSection("ValidarUrl").Value;
 
         builder.Services.AddScoped<ClientIpCheckActionFilter>(container =>
@@ -36,7 +36,7 @@ class Program
             var loggerFactory = container.GetRequiredService<ILoggerFactory>();
             var logger = loggerFactory.CreateLogger<ClientIpCheckActionFilter>();
 
-            return new ClientIpCheckActionFilter(configuration, cor, logger, validarUrl);
+            return new ClientIpCheckActionFilter(configuration, dominiosPermitidos, logger, validarUrl);
         });
         builder.Services.AddCors();
         var app = builder.Build();

@@ -74,8 +74,8 @@ namespace API.Laudo.Assinado.QRCode.Services
         {
             string ret = "";
             var valorDesemb = Desembaralhar(senhaCripto);
-            var hasValley = validaRequisicaoDownload(valorDesemb);
-            if (!hasValley)
+            var valido = validaRequisicaoDownload(valorDesemb);
+            if (!valido)
             {
                 throw new Exception("Tempo de válidade do link expirou!");
             }
