@@ -31,7 +31,6 @@ namespace API.Laudo.Assinado.QRCode.Filter
             var habLog = _configuration.GetSection("HabilitaLog").Value;
 
             var hostName = "";
-            var ipAddress = "";
             var referrer = "";
 
             var utilService = new UtilService();
@@ -45,7 +44,7 @@ namespace API.Laudo.Assinado.QRCode.Filter
                 {
                     remoteIp = IPAddress.Parse(context.HttpContext.Request.Headers["X-Forwarded-For"].ToString().Split(',').Last().Trim());
                     referrer = context.HttpContext.Request.Headers["Referer"].ToString();
-                    utilService.LogArquivo(habLog, "", "", "referer: " + referrer.ToString());
+                    utilService.LogArquivo(habLog, "", "", "referer: " + referrer);
                 }
                 
                 utilService.LogArquivo(habLog, "", "", "remoteIp: " + remoteIp.ToString());
@@ -54,9 +53,9 @@ namespace API.Laudo.Assinado.QRCode.Filter
                 {
                     var hostEntry = System.Net.Dns.GetHostEntry(remoteIp.ToString());
                     hostName = hostEntry.HostName;
-                    utilService.LogArquivo(habLog, "", "", "hostname: " + hostName.ToString());
+                    utilService.LogArquivo(habLog, "", "", "hostname: " + hostName);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     utilService.LogArquivo(habLog, "", "", "Não foi possível buscar informações de HOST do DNS, validando cabeçalho e ip... ");
                 }
@@ -65,7 +64,7 @@ namespace API.Laudo.Assinado.QRCode.Filter
 
                 var _IpAddressList = _safelist.Split(';');
                 var isNotAllowed = false;
-                if ((referrer != null) && (referrer.ToString().StartsWith("https://validar.iti")))
+                if ((referrer != null) && (referrer.StartsWith("https://validar.iti")))
                 {
                     isNotAllowed = false;
                 }
@@ -95,7 +94,7 @@ namespace API.Laudo.Assinado.QRCode.Filter
                                 }
 
                             }
-                            catch (Exception ex)
+                            catch (Exception)
                             {
                                 if (_ipAddress.Equals(remoteIp))
                                 {

@@ -19,9 +19,7 @@ namespace API.Laudo.Assinado.QRCode.Services
             var cdg_serie = hashArray[0];
             var cdg_num = hashArray[1];
 
-            var _file = getFile(cdg_serie, cdg_num);
-            
-            return _file;
+            return getFile(cdg_serie, cdg_num);
             
         }
 

@@ -34,15 +34,12 @@ namespace API.Laudo.Assinado.QRCode.Services
         public string Embaralhar(string chave)
         {
             var plainTextBytes = System.Text.Encoding.UTF8.GetBytes(chave);
-            var ret =  Convert.ToBase64String(plainTextBytes);
-            return ret;
+            return Convert.ToBase64String(plainTextBytes);
         }
 
         public string EmbaralharPlus(string chave)
         {
-            var ret = Embaralhar(chave);
-            ret = modifica(ret);
-            return ret;
+            return modifica(Embaralhar(chave));
         }
 
         public string modifica(string senha)
@@ -66,13 +63,11 @@ namespace API.Laudo.Assinado.QRCode.Services
 
         public string Desembaralhar(string chave)
         {
-            var valorBase64Decodificado = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(chave));
-            return valorBase64Decodificado;
+            return System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(chave));
         }
 
         public string recupera(string senhaCripto)
         {
-            string ret = "";
             var valorDesemb = Desembaralhar(senhaCripto);
             var valido = validaRequisicaoDownload(valorDesemb);
             if (!valido)
@@ -80,9 +75,7 @@ namespace API.Laudo.Assinado.QRCode.Services
                 throw new Exception("Tempo de válidade do link expirou!");
             }
             var hashDownload = valorDesemb.Substring(8, valorDesemb.Length - 20);
-            var hashDownloadDesemb = Desembaralhar(hashDownload);
-            ret = hashDownloadDesemb.ToString();
-            return ret; 
+            return Desembaralhar(hashDownload);
         }
 
         public bool validaRequisicaoDownload(string valor) 
@@ -364,7 +357,6 @@ namespace API.Laudo.Assinado.QRCode.Services
             if ((dataSet.Tables.Count > 0) && (dataSet.Tables[0].Rows.Count > 0))
             {
                 var secretCodeData = dataSet.Tables[0].Rows[0]["cdg_pac_reg"].ToString();
-                int contador = int.Parse(dataSet.Tables[0].Rows[0][1].ToString());
 
                 if (secretCodeData == secretCode)
                 {
@@ -385,18 +377,15 @@ namespace API.Laudo.Assinado.QRCode.Services
 
            if (chave.Contains("PEX"))
             {
-                var qrcode_transformado_PEX= BuscaCdgPex(chave);
-                return qrcode_transformado_PEX;
+                return BuscaCdgPex(chave);
             }
             if (chave.Contains("PSC"))
             {
-                var qrcode_transformado_PSC = BuscaCdgPsc(chave);
-                return qrcode_transformado_PSC;
+                return BuscaCdgPsc(chave);
             }
             if (chave.Contains('#'))
             {
-                var qrcode_transformado = BuscaCdgRcl(chave);
-                return qrcode_transformado;
+                return BuscaCdgRcl(chave);
             }
             return chave;
         
