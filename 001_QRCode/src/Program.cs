@@ -52,7 +52,6 @@ class Program
             app.UseCors(c => { c.AllowAnyHeader(); c.AllowAnyMethod(); c.AllowAnyOrigin();
         });
 
-        app.UseSwagger();
         app.UseSwagger().UseSwaggerUI(c =>
         {
             c.SwaggerEndpoint("../swagger/v1/swagger.json", "Api Laudo Assinado QRCode");

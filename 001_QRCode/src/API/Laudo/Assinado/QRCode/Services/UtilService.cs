@@ -6,15 +6,9 @@ using BribeMex.Dados;
 using System.Diagnostics;
 using API.Laudo.Assinado.QRCode.OracleDb;
 using API.Laudo.Assinado.QRCode.Db;
-using Oracle.ManagedDataAccess.Client;
 using System.Text;
-using System.Net.Http.Headers;
 using System;
-using System.Data.Odbc;
-using System.Diagnostics.Eventing.Reader;
 using System.Globalization;
-using System.Reflection.PortableExecutable;
-using Microsoft.Extensions.Configuration.Json;
 
 namespace API.Laudo.Assinado.QRCode.Services
 {
@@ -51,7 +45,7 @@ namespace API.Laudo.Assinado.QRCode.Services
             }
             else
             {
-                tempoValidade = "0"+tempoValidade.PadRight(2); ;
+                tempoValidade = "0"+tempoValidade.PadRight(2);
             }
             var data = DateTime.Now;
             data = data.AddMinutes(int.Parse(tempoValidade));
@@ -393,7 +387,7 @@ namespace API.Laudo.Assinado.QRCode.Services
 
         public string BuscaCdgRcl(string chave)
         {
-            string?[] RclArray;
+            string[] RclArray;
             RclArray = chave.Split("#");
 
             var retorno = "";
@@ -421,7 +415,7 @@ namespace API.Laudo.Assinado.QRCode.Services
 
         public string BuscaCdgPsc(string chave)
         {
-            string?[] PscArray;
+            string[] PscArray;
 
             var retorno = "";
             
@@ -446,7 +440,7 @@ namespace API.Laudo.Assinado.QRCode.Services
 
         public string BuscaCdgPex(string chave)
         {
-            string?[] PexArray;
+            string[] PexArray;
             var retorno = "";
            
 
